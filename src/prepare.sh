@@ -23,7 +23,6 @@ build)
   mkdir -p "$cache"
   echo $$ > "$cache/$run.pid"
   trap 'rm -f "$cache/$run.pid" "$cache/$run.cancel"' EXIT
-  trap 'echo "Stopped."; exit 143' TERM
   step() { if [ -e "$cache/$run.cancel" ]; then echo "Stopped."; exit 130; fi; echo "== $1"; }
   step "Checking the build sources"
   [ "$(sha256sum < "$sources" | cut -d ' ' -f 1)" = "$sha" ] || { echo "The build sources are damaged. Download and extract a fresh copy." >&2; exit 1; }
