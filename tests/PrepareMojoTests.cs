@@ -180,7 +180,7 @@ public class PrepareMojoTests : IDisposable
             Assert.Empty(Directory.GetFiles(Path.Combine(temp, "cache", "mojo-web-preparer"), "*.*", SearchOption.TopDirectoryOnly));
             Assert.StartsWith("Ready!", window.Prepare());
         }
-        Assert.True(File.Exists(mojo));
+        AssertMojoHolds(mojo, Path.Combine(temp, "disc files"));
     }
 
     [Fact]
