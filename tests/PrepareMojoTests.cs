@@ -33,7 +33,7 @@ public class PrepareMojoTests : IDisposable
 
     static int InstallUbuntu() { return Start("wsl.exe", "--install", "-d", "Ubuntu-24.04"); }
 
-    /// <summary>An ISO 9660 image of a few files, one of them large enough for a build to take a while.</summary>
+    /// <summary>An ISO 9660 image of two files, one of bigBytes random bytes (large enough to stop a build midway).</summary>
     string Disc(int bigBytes = 100000)
     {
         var files = Directory.CreateDirectory(Path.Combine(temp, "disc files"));
