@@ -30,7 +30,7 @@ internal sealed class PrepareMojo : Form
     /// Full path under the Windows system directory, so the launched wsl.exe does not depend on
     /// PATH.
     /// </summary>
-    static string WslExe { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wsl.exe"); } }
+    static string WslExe { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wsl.exe"); } }
     readonly TextBox disc, output, details;
     readonly Label status;
     readonly Button prepare, cancel, install, browse, save, play;
@@ -279,7 +279,7 @@ internal sealed class PrepareMojo : Form
 
         foreach (var button in new[] { prepare, cancel, install, browse, save, play }) { button.ForeColor = Color.Black; button.BackColor = Color.FromArgb(212, 239, 99); button.FlatStyle = FlatStyle.Flat; }
         // The default destination is Downloads\MOJO-runtime.mojo under the user profile.
-        output.Text = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "MOJO-runtime.mojo");
+        output.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "MOJO-runtime.mojo");
         browse.Click += delegate
         {
             using (var dialog = new OpenFileDialog { Filter = "MOJO! disc image|*.iso;*.bin;*.cue;*.img", Title = "Choose your own MOJO! USA PS2 disc" })
@@ -287,7 +287,7 @@ internal sealed class PrepareMojo : Form
         };
         save.Click += delegate
         {
-            using (var dialog = new SaveFileDialog { Filter = "Private MOJO! runtime|*.mojo", FileName = "MOJO-runtime.mojo", DefaultExt = "mojo", AddExtension = true, InitialDirectory = System.IO.Path.GetDirectoryName(output.Text) })
+            using (var dialog = new SaveFileDialog { Filter = "Private MOJO! runtime|*.mojo", FileName = "MOJO-runtime.mojo", DefaultExt = "mojo", AddExtension = true, InitialDirectory = Path.GetDirectoryName(output.Text) })
                 if (dialog.ShowDialog(this) == DialogResult.OK) output.Text = dialog.FileName;
         };
         play.Click += delegate
@@ -312,7 +312,7 @@ internal sealed class PrepareMojo : Form
         {
             // Repeated clicks during a run are ignored; the button is also disabled below.
             if (busy) return;
-            if (!System.IO.File.Exists(disc.Text)) { status.Text = "Choose your MOJO! USA disc first."; return; }
+            if (!File.Exists(disc.Text)) { status.Text = "Choose your MOJO! USA disc first."; return; }
             // The text box values are copied to locals here, on the UI thread, because the worker
             // lambdas below must not read controls.
             string image = disc.Text, destination = output.Text;
@@ -329,7 +329,7 @@ internal sealed class PrepareMojo : Form
                 string folder = AppDomain.CurrentDomain.BaseDirectory;
                 // Each run gets a new 32-hex-digit runId; the build receives it and StopBuild uses
                 // it to find that run's pid and cancel files.
-                script = System.IO.Path.Combine(folder, "prepare.sh"); sources = System.IO.Path.Combine(folder, "sources.zip"); runId = Guid.NewGuid().ToString("N");
+                script = Path.Combine(folder, "prepare.sh"); sources = Path.Combine(folder, "sources.zip"); runId = Guid.NewGuid().ToString("N");
                 // While true, Stop clicks are ignored and closing the window is refused with the
                 // install-specific message.
                 installing = true;
