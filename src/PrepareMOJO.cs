@@ -376,8 +376,8 @@ internal sealed class PrepareMojo : Form
     {
         try
         {
-            string cancel = "d=\"${XDG_CACHE_HOME:-$HOME/.cache}/mojo-web-preparer\"; mkdir -p \"$d\"; : > \"$d/$1.cancel\"; p=\"$d/$1.pid\"; for n in {1..15}; do if [ -r \"$p\" ]; then read -r pid < \"$p\"; case $pid in ''|*[!0-9]*) exit 1;; esac; kill -TERM -- \"-$pid\"; exit; fi; sleep .2; done";
-            using (Process p = Process.Start(new ProcessStartInfo(WslExe, Arguments("--distribution", Distro, "--exec", "bash", "-c", cancel, "--", runId)) { UseShellExecute = false, CreateNoWindow = true }))
+            string stopCommand = "d=\"${XDG_CACHE_HOME:-$HOME/.cache}/mojo-web-preparer\"; mkdir -p \"$d\"; : > \"$d/$1.cancel\"; p=\"$d/$1.pid\"; for n in {1..15}; do if [ -r \"$p\" ]; then read -r pid < \"$p\"; case $pid in ''|*[!0-9]*) exit 1;; esac; kill -TERM -- \"-$pid\"; exit; fi; sleep .2; done";
+            using (Process p = Process.Start(new ProcessStartInfo(WslExe, Arguments("--distribution", Distro, "--exec", "bash", "-c", stopCommand, "--", runId)) { UseShellExecute = false, CreateNoWindow = true }))
                 p.WaitForExit(5000);
         }
         catch { }
