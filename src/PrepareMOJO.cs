@@ -140,7 +140,7 @@ internal sealed class PrepareMojo : Form
         {
             if (ch == '\\') { backslashes++; continue; }
             // Before a quote, each pending backslash is doubled and one more escapes the quote:
-            // a\"b becomes \"a\\\\\\\"b\" (three backslashes, then the quote).
+            // a\"b becomes "a\\\"b" (three backslashes, then the quote).
             if (ch == '"') { result.Append('\\', (backslashes * 2) + 1); result.Append(ch); }
             else { result.Append('\\', backslashes); result.Append(ch); }
             backslashes = 0;
