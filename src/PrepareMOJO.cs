@@ -224,8 +224,8 @@ internal sealed class PrepareMojo : Form
 
     PrepareMojo()
     {
-        disc = new TextBox { ReadOnly = true, Width = 440 };
-        output = new TextBox { ReadOnly = true, Width = 440 };
+        disc = new TextBox { ReadOnly = true, Width = 420 };
+        output = new TextBox { ReadOnly = true, Width = 420 };
         details = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Font = new Font("Consolas", 9f) };
         status = new Label { Text = "Choose your MOJO! USA disc to begin.", AutoSize = true, MaximumSize = new Size(540, 0) };
         prepare = new Button { Text = "Prepare my game", AutoSize = true };
@@ -261,13 +261,11 @@ internal sealed class PrepareMojo : Form
         layout.Controls.Add(new Label { Text = "Choose your own MOJO! USA PS2 image. This downloads build tools and prepares your private file locally. First setup can take a while.", AutoSize = true, MaximumSize = new Size(550, 0) }, 0, 1);
         layout.Controls.Add(new Label { Text = "1 / YOUR DISC", AutoSize = true, Padding = new Padding(0, 8, 0, 0) }, 0, 2);
         var chooseRow = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
-        // Resets the width to 420, overriding the 440 set above, so the text box and Browse button
-        // fit on one row.
-        disc.Width = 420; chooseRow.Controls.Add(disc); chooseRow.Controls.Add(browse);
+        chooseRow.Controls.Add(disc); chooseRow.Controls.Add(browse);
         layout.Controls.Add(chooseRow, 0, 3);
         layout.Controls.Add(new Label { Text = "2 / YOUR PREPARED FILE", AutoSize = true, Padding = new Padding(0, 8, 0, 0) }, 0, 4);
         var saveRow = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
-        output.Width = 420; saveRow.Controls.Add(output); saveRow.Controls.Add(save);
+        saveRow.Controls.Add(output); saveRow.Controls.Add(save);
         layout.Controls.Add(saveRow, 0, 5);
         var actions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(0, 12, 0, 0) };
         actions.Controls.Add(prepare); actions.Controls.Add(cancel); actions.Controls.Add(play); layout.Controls.Add(actions, 0, 6);
